@@ -79,7 +79,7 @@ public sealed class ExtensionDiscoveryGenerator : IIncrementalGenerator
             return null;
         }
 
-        return symbol.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+        return (symbol.IsGenericType ? symbol.ConstructUnboundGenericType() : symbol).ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
     }
 
     private static CompilationInfo AnalyzeCompilation(Compilation compilation, CancellationToken ct)

@@ -29,6 +29,7 @@ internal sealed class MemberParseInfo
     public bool IsNullable { get; set; }
     public string? ElementTypeFullName { get; set; }
     public bool IsArray { get; set; }
+    public bool IsElementEnum { get; set; }
     public bool IsNumeric { get; set; }
 }
 

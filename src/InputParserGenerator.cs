@@ -105,7 +105,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
 
     private static string GetSafeTypeName(INamedTypeSymbol type)
     {
-        return type.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat)
+        return type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat.WithGlobalNamespaceStyle(SymbolDisplayGlobalNamespaceStyle.Omitted))
             .Replace(".", "_")
             .Replace("<", "_")
             .Replace(">", "_")
@@ -129,7 +129,8 @@ public sealed class InputParserGenerator : IIncrementalGenerator
                 if (member is IPropertySymbol prop)
                 {
                     if (prop.IsStatic || prop.DeclaredAccessibility != Accessibility.Public
-                                      || prop.SetMethod is null
+                                      || prop.SetMethod is null || prop.SetMethod.IsInitOnly
+                                      || prop.SetMethod.DeclaredAccessibility is not (Accessibility.Public or Accessibility.Internal or Accessibility.ProtectedOrInternal)
                                       || !seenNames.Add(prop.Name))
                     {
                         continue;
@@ -260,6 +261,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
                             || IsNullableValueType(type),
             ElementTypeFullName = elementTypeName,
             IsArray = type is IArrayTypeSymbol,
+            IsElementEnum = isEnumerable && GetEnumerableElementType(type)?.TypeKind == TypeKind.Enum,
             IsNumeric = IsNumericType(type),
         };
     }
@@ -490,7 +492,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
         };
     }
 
-    private static string GetElementConverterExpression(string elementType)
+    private static string GetElementConverterExpression(string elementType, bool isEnum)
     {
         return elementType switch
         {
@@ -498,7 +500,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
             "int" or "global::System.Int32" => "s => int.Parse(s)",
             "long" or "global::System.Int64" => "s => long.Parse(s)",
             "global::System.Guid" => "s => global::System.Guid.Parse(s)",
-            _ => elementType.Contains("Enum")
+            _ => isEnum
                 ? $"s => ({elementType})global::System.Enum.Parse(typeof({elementType}), s)"
                 : $"s => ({elementType})new global::JasperFx.CommandLine.Internal.Conversion.Conversions().FindConverter(typeof({elementType}))!(s)",
         };
@@ -606,7 +608,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
 
             case HandlerKind.EnumerableArgument:
                 var elemType = member.ElementTypeFullName ?? "object";
-                var elemConverter = GetElementConverterExpression(elemType);
+                var elemConverter = GetElementConverterExpression(elemType, member.IsElementEnum);
                 var argCastExpr = member.IsArray ? "val.ToArray()" : "val";
                 sb.AppendLine($"            new GeneratedEnumerableArgument<{elemType}>(");
                 sb.AppendLine($"                \"{member.Name}\",");
@@ -617,7 +619,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
 
             case HandlerKind.EnumerableFlag:
                 var flagElemType = member.ElementTypeFullName ?? "object";
-                var flagElemConverter = GetElementConverterExpression(flagElemType);
+                var flagElemConverter = GetElementConverterExpression(flagElemType, member.IsElementEnum);
                 var castExpr = member.IsArray ? "val.ToArray()" : "val";
                 sb.AppendLine($"            new GeneratedEnumerableFlag<{flagElemType}>(");
                 sb.AppendLine($"                \"{member.Name}\",");

@@ -74,7 +74,7 @@ public sealed class ServiceRegistrationGenerator : IIncrementalGenerator
             return null;
         }
 
-        var implementationType = symbol.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+        var implementationType = (symbol.IsGenericType ? symbol.ConstructUnboundGenericType() : symbol).ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
 
         var lines = new List<RegistrationLine>();
         foreach (var attr in symbol.GetAttributes())
@@ -149,7 +149,7 @@ public sealed class ServiceRegistrationGenerator : IIncrementalGenerator
             return null;
         }
 
-        return match.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+        return (impl.IsGenericType ? match.ConstructUnboundGenericType() : match).ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
     }
 
     private static string LifetimeName(int value)

@@ -14,9 +14,10 @@ public class ExtensionDiscoveryTests
             public class Alpha : Zeta { }
             public abstract class Skipped : IJasperFxExtension { }
             public class Plain : System.Object { }
+            public class Generic<T> : IJasperFxExtension { }
             """);
 
-        Assert.Equal(new[] { "Alpha", "Zeta" }, Compiler.ExtensionTypes(assembly));
+        Assert.Equal(new[] { "Alpha", "Generic`1", "Zeta" }, Compiler.ExtensionTypes(assembly));
     }
 
     [Fact]

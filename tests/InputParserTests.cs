@@ -65,12 +65,19 @@ public class InputParserTests
                 public string Fixed { get; } = "";
                 public readonly string Constant = "";
                 public static string Shared { get; set; }
+                public string Locked { get; private set; }
+                public string Once { get; init; }
             }
             public class RunCommand : JasperFxAsyncCommand<Options> { }
             public class Outer
             {
                 private class Secret { public string Name { get; set; } }
                 private class SecretCommand : JasperFxCommand<Secret> { }
+            }
+            namespace Other
+            {
+                public class Options { public string Name { get; set; } }
+                public class OtherCommand : JasperFxCommand<Options> { }
             }
             """);
         var handlers = Handlers(assembly, "Options");
@@ -95,6 +102,7 @@ public class InputParserTests
                 return $"{type.Name} {type.GetProperty("Name")!.GetValue(h)} {type.GetProperty("Description")!.GetValue(h)}{forms}";
             }));
         Assert.Null(assembly.GetType("JasperFx.Generated.Outer_SecretParser"));
+        Assert.Single(Handlers(assembly, "Other.Options"));
 
         dynamic input = Activator.CreateInstance(assembly.GetType("Options")!)!;
         Assert.Equal("High", Call(handlers[2], "Converter", "High")!.ToString());

@@ -41,10 +41,12 @@ public class ServiceRegistrationTests
             public class OrderRepository : Handler<string>, IRepository<int> { }
             [JasperFxService(typeof(IRepository<>))]
             public class Unrelated { }
+            [JasperFxService(typeof(IRepository<>))]
+            public class Repository<T> : IRepository<T> { }
             """));
 
         Assert.Equal(
-            new[] { "Handler`1[System.String] OrderRepository Transient", "IRepository`1[System.Int32] OrderRepository Singleton" },
+            new[] { "Handler`1[System.String] OrderRepository Transient", "IRepository`1[T] Repository`1[T] Singleton", "IRepository`1[System.Int32] OrderRepository Singleton" },
             services.Select(d => $"{d.ServiceType} {d.ImplementationType} {d.Lifetime}"));
     }
 }
