@@ -244,7 +244,8 @@ public sealed class InputParserGenerator : IIncrementalGenerator
         var longForm = (longAlias ?? splitName).ToLower();
         var shortForm = (oneLetterAlias?.ToString() ?? char.ToLower(splitName[0]).ToString());
 
-        var elementTypeName = isEnumerable ? GetEnumerableElementType(type)?.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) : null;
+        var elementType = isEnumerable ? GetEnumerableElementType(type) : null;
+        var elementTypeName = elementType?.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
 
         return new MemberParseInfo
         {
@@ -261,7 +262,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
                             || IsNullableValueType(type),
             ElementTypeFullName = elementTypeName,
             IsArray = type is IArrayTypeSymbol,
-            IsElementEnum = isEnumerable && GetEnumerableElementType(type)?.TypeKind == TypeKind.Enum,
+            IsElementEnum = elementType?.TypeKind == TypeKind.Enum,
             IsNumeric = IsNumericType(type),
         };
     }
