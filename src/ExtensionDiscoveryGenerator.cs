@@ -42,9 +42,9 @@ public sealed class ExtensionDiscoveryGenerator : IIncrementalGenerator
                 static (node, _) => node is ClassDeclarationSyntax
                 {
                     Modifiers: var modifiers
-                } && !modifiers.Any(SyntaxKind.AbstractKeyword) &&
+                } classDeclaration && !modifiers.Any(SyntaxKind.AbstractKeyword) &&
                   !modifiers.Any(SyntaxKind.StaticKeyword) &&
-                  ((ClassDeclarationSyntax)node).BaseList is not null,
+                  classDeclaration.BaseList is not null,
                 static (ctx, ct) => AnalyzeClass(ctx, ct))
             .Where(static name => name is not null)
             .Collect();

@@ -427,10 +427,9 @@ public sealed class InputParserGenerator : IIncrementalGenerator
     private static string RemoveFlagSuffix(string name)
     {
         const string flag = "Flag";
-        var result = name.Length > flag.Length && name.EndsWith(flag, System.StringComparison.OrdinalIgnoreCase)
+        return name.Length > flag.Length && name.EndsWith(flag, System.StringComparison.OrdinalIgnoreCase)
             ? name.Substring(0, name.Length - flag.Length)
             : name;
-        return result;
     }
 
     private static string SplitPascalCaseAndAddHyphens(string name)
@@ -567,11 +566,7 @@ public sealed class InputParserGenerator : IIncrementalGenerator
 
     private static void EmitHandler(StringBuilder sb, InputModelInfo input, MemberParseInfo member)
     {
-        var inputType = input.InputTypeFullName;
-        var cast = $"((" + inputType + ")obj)";
-        var setter = member.IsField
-            ? $"{cast}.{member.Name}"
-            : $"{cast}.{member.Name}";
+        var setter = $"(({input.InputTypeFullName})obj).{member.Name}";
 
         var escapedDesc = member.Description.Replace("\\", "\\\\").Replace("\"", "\\\"");
 
