@@ -132,9 +132,9 @@ public sealed class ExtensionDiscoveryGenerator : IIncrementalGenerator
     private static void Execute(
         SourceProductionContext context,
         ImmutableArray<string?> markerTypes,
-        CompilationInfo compilation)
+        CompilationInfo compilationInfo)
     {
-        if (!compilation.IsEligible)
+        if (!compilationInfo.IsEligible)
         {
             return;
         }
@@ -142,7 +142,7 @@ public sealed class ExtensionDiscoveryGenerator : IIncrementalGenerator
         var declaredTypes = markerTypes
             .Where(static x => x is not null)
             .Select(static x => x!)
-            .Concat(compilation.DeclaredTypes)
+            .Concat(compilationInfo.DeclaredTypes)
             .Distinct()
             .OrderBy(static x => x, System.StringComparer.Ordinal)
             .ToList();

@@ -605,23 +605,23 @@ public sealed class InputParserGenerator : IIncrementalGenerator
             case HandlerKind.EnumerableArgument:
                 var elemType = member.ElementTypeFullName ?? "object";
                 var elemConverter = GetElementConverterExpression(elemType, member.IsElementEnum);
-                var argCastExpr = member.IsArray ? "val.ToArray()" : "val";
+                var argValueExpr = member.IsArray ? "val.ToArray()" : "val";
                 sb.AppendLine($"            new GeneratedEnumerableArgument<{elemType}>(");
                 sb.AppendLine($"                \"{member.Name}\",");
                 sb.AppendLine($"                \"{escapedDesc}\",");
-                sb.AppendLine($"                (obj, val) => {setter} = {argCastExpr},");
+                sb.AppendLine($"                (obj, val) => {setter} = {argValueExpr},");
                 sb.AppendLine($"                {elemConverter}),");
                 break;
 
             case HandlerKind.EnumerableFlag:
                 var flagElemType = member.ElementTypeFullName ?? "object";
                 var flagElemConverter = GetElementConverterExpression(flagElemType, member.IsElementEnum);
-                var castExpr = member.IsArray ? "val.ToArray()" : "val";
+                var flagValueExpr = member.IsArray ? "val.ToArray()" : "val";
                 sb.AppendLine($"            new GeneratedEnumerableFlag<{flagElemType}>(");
                 sb.AppendLine($"                \"{member.Name}\",");
                 sb.AppendLine($"                \"{escapedDesc}\",");
                 sb.AppendLine($"                new FlagAliases {{ LongForm = \"{member.LongForm}\", ShortForm = \"{member.ShortForm}\", LongFormOnly = {(member.LongFormOnly ? "true" : "false")} }},");
-                sb.AppendLine($"                (obj, val) => {setter} = {castExpr},");
+                sb.AppendLine($"                (obj, val) => {setter} = {flagValueExpr},");
                 sb.AppendLine($"                {flagElemConverter}),");
                 break;
 
